@@ -17,7 +17,7 @@ build() {
   mkdir -p out/native
   # The Win32 stand-in, under each DLL name that the code imports.
   for lib in user32 kernel32 dwmapi; do
-    gcc -shared -fPIC -O2 -Wall -o "out/native/lib$lib.so" stubs/native/win32.c -lX11 -lXtst -lpthread
+    gcc -shared -fPIC -O2 -Wall -o "out/native/lib$lib.so" stubs/native/win32.c -lX11 -lXtst -lpthread -ldl
   done
   for p in setup/DorlefenSetup.csproj stubs/TranslateServer/TranslateServer.csproj tests/Dorlefen.Tests.csproj; do
     dotnet build -c Release -nologo -v q "$p"

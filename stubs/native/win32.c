@@ -3,16 +3,16 @@
  * kernel32.dll, dwmapi.dll), for Mono on X11. Built by gcc into libuser32.so, libkernel32.so and
  * libdwmapi.so, which Mono loads for those DLL names. Only the functions the program calls:
  * cursor and wheel go through XTest, the low-level keyboard hook through the RECORD extension
- * (its procedure runs on the hook's own thread), CreateFile opens a plain file and returns its
- * descriptor, which is what a file handle is under Mono; the window functions have no work to do
- * here and report success.
+ * (its procedure runs on the hook's own thread), CreateFile opens a plain file (so
+ * "<exe>:Zone.Identifier" is a file beside the exe); the window functions have no work to do here
+ * and report success.
  */
 #include <X11/Xlib.h>
 #include <X11/XKBlib.h>
 #include <X11/keysym.h>
 #include <X11/extensions/XTest.h>
 #include <X11/extensions/record.h>
-#include <fcntl.h>
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -191,25 +191,31 @@ uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
 
 void *GetModuleHandle(const void *name) { (void)name; return (void *)1; }
 
-/* UTF-16 name, as Mono passes CharSet.Unicode strings; returns the descriptor, or -1. */
+/*
+ * Under Mono a file handle is an entry in Mono's own table, which a plain open() does not make,
+ * so the file is opened through Mono's own System.IO.MonoIO.Open (the embedding API). The
+ * CreateFile dispositions have the values of FileMode, and the share flags those of FileShare.
+ */
 intptr_t CreateFile(const uint16_t *name, uint32_t access, uint32_t share, void *sec,
                     uint32_t disposition, uint32_t flags, void *tmpl)
 {
-    (void)access; (void)share; (void)sec; (void)disposition; (void)flags; (void)tmpl;
-    char path[4096];
-    size_t n = 0;
-    for (; *name && n + 4 < sizeof path; name++)
-    {
-        uint32_t c = *name;
-        if (c >= 0xD800 && c < 0xDC00 && name[1] >= 0xDC00 && name[1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++name - 0xDC00);
-        if (c < 0x80) path[n++] = (char)c;
-        else if (c < 0x800) { path[n++] = 0xC0 | (c >> 6); path[n++] = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { path[n++] = 0xE0 | (c >> 12); path[n++] = 0x80 | ((c >> 6) & 0x3F); path[n++] = 0x80 | (c & 0x3F); }
-        else { path[n++] = 0xF0 | (c >> 18); path[n++] = 0x80 | ((c >> 12) & 0x3F); path[n++] = 0x80 | ((c >> 6) & 0x3F); path[n++] = 0x80 | (c & 0x3F); }
-    }
-    path[n] = 0;
-    return open(path, O_RDONLY);
+    (void)sec; (void)flags; (void)tmpl;
+    void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
+    void *(*find_class)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+    void *(*describe)(const char *, int) = dlsym(RTLD_DEFAULT, "mono_method_desc_new");
+    void *(*find_method)(void *, void *) = dlsym(RTLD_DEFAULT, "mono_method_desc_search_in_class");
+    void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+    void *(*unbox)(void *) = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+    if (!corlib || !find_class || !describe || !find_method || !invoke || !unbox) return -1;
+    void *open = find_method(describe(":Open(char*,FileMode,FileAccess,FileShare,FileOptions,MonoIOError&)", 0),
+                             find_class(corlib(), "System.IO", "MonoIO"));
+    int mode = disposition, file_access = (access & 0x80000000 ? 1 : 0) | (access & 0x40000000 ? 2 : 0);
+    int file_share = share, options = 0, error = 0;
+    /* A pointer argument goes in as itself, the others by their address. */
+    void *args[] = { (void *)name, &mode, &file_access, &file_share, &options, &error };
+    void *exception = NULL;
+    void *handle = open ? invoke(open, NULL, args, &exception) : NULL;
+    return handle && !exception ? *(intptr_t *)unbox(handle) : -1;
 }
 
 /* ---- dwmapi ---- */
