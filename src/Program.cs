@@ -166,7 +166,9 @@ namespace ScreenShot
             Directory.CreateDirectory(Folder);
             string file = Path.Combine(Folder, "Dorlefen_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".png");
             image.Save(file, ImageFormat.Png);
-            Clipboard.SetImage(image);
+            // The clipboard keeps its own copy: the caller disposes image, and the clipboard may be
+            // read after that.
+            Clipboard.SetImage(new Bitmap(image));
             return file;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -7,16 +8,28 @@ using System.Windows.Forms;
 
 namespace ScreenShot.Tests
 {
-    /// <summary>Runs test bodies on a UI thread of their own, and reaches the forms' private parts.</summary>
+    /// <summary>Runs test bodies on the one UI thread, and reaches the forms' private parts.</summary>
     internal static class Ui
     {
+        // Mono's X11 driver posts some messages to the thread that first used it, so every test
+        // shares one UI thread, as the program does.
+        private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+
+        static Ui()
+        {
+            Thread t = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+        }
+
         public static void Run(Action body)
         {
             Exception error = null;
-            Thread t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            if (!t.Join(TimeSpan.FromMinutes(3))) throw new TimeoutException("the UI thread did not finish");
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                work.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("the UI thread did not finish");
+            }
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
