@@ -199,14 +199,15 @@ internal static class ScrollCapture {
           break;
         }
         // This trims the last slice so the total never passes MaxHeight. For example, total =
-        // 19800 and slice = 300 gives 200.
+        // 19800 and slice = 300 gives 200, the 200 new rows next to those already stitched.
+        int shift = slice;
         slice = Math.Min(slice, MaxHeight - total); // land exactly on the cap
         // Once total reaches the cap, slice is 0 and the loop ends without an empty piece.
         if (slice <= 0) { cur.Dispose(); break; }
         // Scrolling up, the new rows sit just under the sticky header. Scrolling down, they sit
         // just above the footer. For example, h = 1000, fixedTop = 60, slice = 300 gives srcY =
         // 640.
-        int srcY = up ? fixedTop : h - fixedTop - slice;
+        int srcY = up ? fixedTop + shift - slice : h - fixedTop - shift;
         var piece = cur.Clone(new Rectangle(0, srcY, r.Width, slice), PixelFormat.Format32bppArgb);
         pieces.Add(piece);
         total += slice;

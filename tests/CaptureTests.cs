@@ -74,5 +74,141 @@ namespace ScreenShot.Tests
                 }
             });
         }
+    
+        /// <summary>
+        /// A window whose noise content scrolls 100 px a wheel notch, as Windows programs do, under
+        /// an optional fixed header.
+        /// </summary>
+        private sealed class Page : Form
+        {
+            public readonly Bitmap Content, Header;
+            private readonly int header;
+            private int offset;
+
+            private static Bitmap Noise(int w, int h, int seed)
+            {
+                Random r = new Random(seed);
+                Bitmap b = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                BitmapData d = b.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, b.PixelFormat);
+                int[] px = new int[w * h];
+                for (int i = 0; i < px.Length; i++) px[i] = r.Next() | unchecked((int)0xFF000000);
+                System.Runtime.InteropServices.Marshal.Copy(px, 0, d.Scan0, px.Length);
+                b.UnlockBits(d);
+                return b;
+            }
+
+            public Page(int contentHeight, int header, int view = 480, bool atEnd = false)
+            {
+                this.header = header;
+                FormBorderStyle = FormBorderStyle.None;
+                StartPosition = FormStartPosition.Manual;
+                DoubleBuffered = true;
+                Bounds = new Rectangle(100, 20, 340, view + header);
+                Content = Noise(340, contentHeight, 1);
+                if (header > 0) Header = Noise(340, header, 2);
+                if (atEnd) offset = contentHeight - view;
+            }
+
+            protected override void OnMouseWheel(MouseEventArgs e)
+            {
+                offset = Math.Max(0, Math.Min(Content.Height - (ClientSize.Height - header), offset - e.Delta / 120 * 100));
+                Invalidate();
+            }
+
+            protected override void OnPaint(PaintEventArgs e)
+            {
+                e.Graphics.DrawImageUnscaled(Content, 0, header - offset);
+                if (Header != null) e.Graphics.DrawImageUnscaled(Header, 0, 0);
+            }
+        }
+
+        // Row y of a matches row y0 of b, on every tenth pixel.
+        private static bool SameRow(Bitmap a, int y, Bitmap b, int y0)
+        {
+            for (int x = 0; x < 340; x += 10) if (a.GetPixel(x, y) != b.GetPixel(x, y0)) return false;
+            return true;
+        }
+
+        private static Bitmap LongCapture(Page page, bool up)
+        {
+            page.Show();
+            Ui.Pump(() => false, 300);
+            // Mono hands the wheel to the focused window, not the one under the cursor, and lets the
+            // status pill take the focus, which on Windows it never does: the page takes it back.
+            using (Timer focus = new Timer { Interval = 20 })
+            {
+                focus.Tick += delegate { if (!page.ContainsFocus) page.Focus(); };
+                focus.Start();
+                return ScrollCapture.Run(page.Bounds, up);
+            }
+        }
+
+        [Fact]
+        public void LongCaptureStitchesAWindowThatScrollsToItsEnd()
+        {
+            Ui.Run(() =>
+            {
+                using (Page page = new Page(1500, 0))
+                using (Bitmap shot = LongCapture(page, false))
+                {
+                    Assert.False(ScrollCapture.Active);
+                    Assert.Equal(1500, shot.Height);
+                    for (int y = 0; y < shot.Height; y += 7) Assert.True(SameRow(shot, y, page.Content, y), "row " + y);
+                }
+            });
+        }
+
+        [Fact]
+        public void AStickyHeaderIsKeptOnceAtTheTop()
+        {
+            Ui.Run(() =>
+            {
+                using (Page page = new Page(1500, 40, atEnd: true))
+                using (Bitmap shot = LongCapture(page, true))
+                {
+                    Assert.Equal(40 + 1500, shot.Height);
+                    for (int y = 0; y < 40; y += 3) Assert.True(SameRow(shot, y, page.Header, y), "header row " + y);
+                    for (int y = 0; y < 1500; y += 7) Assert.True(SameRow(shot, 40 + y, page.Content, y), "row " + y);
+                }
+            });
+        }
+
+        [Fact]
+        public void ALongCaptureStopsAtMaxHeight()
+        {
+            Ui.Run(() =>
+            {
+                using (Page page = new Page(ScrollCapture.MaxHeight + 3000, 0, view: 760))
+                using (Bitmap shot = LongCapture(page, false))
+                {
+                    Assert.Equal(ScrollCapture.MaxHeight, shot.Height);
+                    Assert.True(SameRow(shot, ScrollCapture.MaxHeight - 1, page.Content, ScrollCapture.MaxHeight - 1));
+                }
+            });
+        }
+
+        [Fact]
+        public void EscThroughTheKeyboardHookStopsALongCapture()
+        {
+            Ui.Run(() =>
+            {
+                Resident resident = new Resident();
+                try
+                {
+                    using (Page page = new Page(6000, 0))
+                    using (Timer t = new Timer { Interval = 1500 })
+                    {
+                        t.Tick += delegate { t.Stop(); Ui.Xdotool("key Escape"); };
+                        t.Start();
+                        using (Bitmap shot = LongCapture(page, false))
+                        {
+                            Assert.InRange(shot.Height, 481, 5000);
+                            Assert.True(SameRow(shot, shot.Height - 1, page.Content, shot.Height - 1));
+                        }
+                    }
+                }
+                finally { resident.ExitThread(); }
+            });
+        }
     }
 }
