@@ -78,7 +78,6 @@ namespace ScreenShot
             tray.Text = "Dorlefen";
             tray.ContextMenuStrip = new ContextMenuStrip();
             tray.ContextMenuStrip.Opening += delegate { BuildMenu(); };
-            tray.DoubleClick += delegate { Capture(); };
             BuildMenu();
             Localizer.Changed += BuildMenu;
             tray.Visible = true;

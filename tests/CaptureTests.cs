@@ -10,13 +10,6 @@ namespace ScreenShot.Tests
 {
     public class CaptureTests
     {
-        private static void Key(Form f, Keys k)
-        {
-            Message m = new Message();
-            f.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(f, new object[] { m, k });
-        }
-
         private static void Mouse(Form f, string handler, int x, int y)
         {
             Ui.Call(f, handler, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
@@ -49,9 +42,9 @@ namespace ScreenShot.Tests
                                 Mouse(overlay, "OnMouseMove", 200, 180);
                                 Mouse(overlay, "OnMouseMove", 300, 250);
                                 Mouse(overlay, "OnMouseUp", 300, 250);
-                                Key(overlay, Keys.Enter);
+                                Ui.Key(overlay, Keys.Enter);
                             }
-                            else if (step == 2 && editor != null) { step = 3; Key(editor, Keys.Enter); }
+                            else if (step == 2 && editor != null) { step = 3; Ui.Key(editor, Keys.Enter); }
                             else if (step == 3 && Directory.GetFiles(Resident.Folder).Length > before.Length)
                             {
                                 step = 4;

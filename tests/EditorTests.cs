@@ -34,12 +34,7 @@ namespace ScreenShot.Tests
             public ToolBar Bar => Ui.Get<ToolBar>(Form, "bar");
             public IList Items => Ui.Get<IList>(Form, "items");
 
-            public void Key(Keys k)
-            {
-                Message m = new Message();
-                Form.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                    .Invoke(Form, new object[] { m, k });
-            }
+            public void Key(Keys k) { Ui.Key(Form, k); }
             private MouseEventArgs At(float x, float y)
             {
                 PointF o = Ui.Get<PointF>(Form, "Offset");

@@ -49,9 +49,7 @@ namespace ScreenShot.Tests
                 string status = Ui.Get<string>(form, "status");
                 if (layer != null)
                 {
-                    Message m = new Message();
-                    form.GetType().GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                        .Invoke(form, new object[] { m, Keys.Control | Keys.Z });
+                    Ui.Key(form, Keys.Control | Keys.Z);
                     Assert.Equal(0, items.Count);
                 }
                 return status;

@@ -52,6 +52,13 @@ namespace ScreenShot.Tests
             using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })) p.WaitForExit();
         }
 
+        /// <summary>A key as the form's own key handling (ProcessCmdKey) takes it.</summary>
+        public static void Key(Form form, Keys k)
+        {
+            Message m = new Message();
+            form.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { m, k });
+        }
+
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         public static object Call(object target, string name, params object[] args)
