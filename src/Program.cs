@@ -160,7 +160,7 @@ namespace ScreenShot
         }
 
         /// <summary>A PNG in the Pictures folder, and the same image on the clipboard.</summary>
-        public static string Save(Bitmap image)
+        private static void Save(Bitmap image)
         {
             Directory.CreateDirectory(Folder);
             string file = Path.Combine(Folder, "Dorlefen_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss-fff") + ".png");
@@ -168,7 +168,6 @@ namespace ScreenShot
             // The clipboard keeps its own copy: the caller disposes image, and the clipboard may be
             // read after that.
             Clipboard.SetImage(new Bitmap(image));
-            return file;
         }
 
         protected override void ExitThreadCore()
