@@ -84,7 +84,6 @@ namespace Windows.Media.Ocr
             ProcessStartInfo si = new ProcessStartInfo("tesseract", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (Process p = Process.Start(si))
             {
-                p.ErrorDataReceived += delegate { };
                 p.BeginErrorReadLine();
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
