@@ -8,6 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root=$PWD
 export LD_LIBRARY_PATH="$root/out/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export PATH="$root/stubs:$PATH"   # the Explorer stand-in, stubs/explorer.exe
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 # Mono maps kernel32.dll into its own process, so that stand-in is preloaded into it.
@@ -27,7 +28,8 @@ build() {
 # The translation stand-in on this machine, and the setting that points the program at it.
 translate_standin() {
   local url="http://127.0.0.1:${TRANSLATE_PORT:-8765}"
-  mono stubs/TranslateServer/bin/Release/TranslateServer.exe "$url/" &
+  # Started as mono itself, not through the function's subshell, so that the EXIT trap's kill ends it.
+  command mono stubs/TranslateServer/bin/Release/TranslateServer.exe "$url/" &
   local settings="${XDG_CONFIG_HOME:-$HOME/.config}/Dorlefen/settings.txt"
   mkdir -p "$(dirname "$settings")"
   touch "$settings"

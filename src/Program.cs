@@ -96,7 +96,7 @@ namespace ScreenShot
             m.Add(Localizer.Localize("tray.folder"), null, delegate
             {
                 Directory.CreateDirectory(Folder);
-                Process.Start(new ProcessStartInfo(Folder) { UseShellExecute = true });
+                Process.Start("explorer.exe", "\"" + Folder + "\"");
             });
             ToolStripMenuItem lang = new ToolStripMenuItem(Localizer.Localize("tray.language"));
             for (int i = 0; i < Localizer.Codes.Length; i++)

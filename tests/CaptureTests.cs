@@ -15,8 +15,12 @@ namespace ScreenShot.Tests
             Ui.Call(f, handler, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
         }
 
-        [Fact]
-        public void CtrlPrtScAreaEnterSavesThePngAndCopiesItAndExitEnds()
+        // Real keys. After Shift+L (a long capture, here of a window that does not scroll), with
+        // Shift let go a tick later, the editor still takes a plain Enter.
+        [Theory]
+        [InlineData("key Return")]
+        [InlineData("keydown shift key l")]
+        public void CtrlPrtScAreaKeySavesThePngAndCopiesItAndExitEnds(string overlayKey)
         {
             Ui.Run(() =>
             {
@@ -42,12 +46,13 @@ namespace ScreenShot.Tests
                                 Mouse(overlay, "OnMouseMove", 200, 180);
                                 Mouse(overlay, "OnMouseMove", 300, 250);
                                 Mouse(overlay, "OnMouseUp", 300, 250);
-                                Ui.Key(overlay, Keys.Enter);
+                                Ui.Xdotool(overlayKey);
                             }
-                            else if (step == 2 && editor != null) { step = 3; Ui.Key(editor, Keys.Enter); }
-                            else if (step == 3 && Directory.GetFiles(Resident.Folder).Length > before.Length)
+                            else if (step == 2) { step = 3; Ui.Xdotool("keyup shift"); }
+                            else if (step == 3 && editor != null) { step = 4; Ui.Xdotool("key Return"); }
+                            else if (step == 4 && Directory.GetFiles(Resident.Folder).Length > before.Length)
                             {
-                                step = 4;
+                                step = 5;
                                 ToolStripItem exit = Ui.Get<NotifyIcon>(resident, "tray").ContextMenuStrip.Items.Cast<ToolStripItem>().Last();
                                 Assert.Equal(Localizer.Localize("tray.exit"), exit.Text);
                                 Ui.Call(exit, "OnClick", EventArgs.Empty);                // the menu's own click
@@ -56,7 +61,7 @@ namespace ScreenShot.Tests
                         t.Start();
                         Application.Run(resident); // tray.exit ends it
                     }
-                    Assert.Equal(4, step);
+                    Assert.Equal(5, step);
                     string png = Directory.GetFiles(Resident.Folder).Except(before).Single();
                     using (Bitmap saved = new Bitmap(png))
                     {
@@ -68,6 +73,31 @@ namespace ScreenShot.Tests
             });
         }
     
+        [Fact]
+        public void OpenFolderHandsThePicturesFolderToTheFileManager()
+        {
+            // The Explorer stand-in hands the folder to xdg-open: here, one that writes it down.
+            string bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dorlefen-bin")).FullName;
+            string seen = Path.Combine(bin, "seen");
+            File.Delete(seen);
+            File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > " + seen + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + bin + "/xdg-open").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Ui.Run(() =>
+            {
+                Resident resident = new Resident();
+                try
+                {
+                    ToolStripItem folder = Ui.Get<NotifyIcon>(resident, "tray").ContextMenuStrip.Items[1];
+                    Assert.Equal(Localizer.Localize("tray.folder"), folder.Text);
+                    Ui.Call(folder, "OnClick", EventArgs.Empty);
+                    Assert.True(Ui.Pump(() => File.Exists(seen) && File.ReadAllText(seen).Length > 0));
+                    Assert.Equal(Resident.Folder, File.ReadAllText(seen).Trim());
+                }
+                finally { resident.ExitThread(); }
+            });
+        }
+
         /// <summary>
         /// A window whose noise content scrolls 100 px a wheel notch, as Windows programs do, under
         /// an optional fixed header.
