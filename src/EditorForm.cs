@@ -915,7 +915,10 @@ namespace ScreenShot
             // While editing, undo drops the unsaved text and leaves the saved annotations alone.
             if (input != null) { CancelText(); return; }
             if (items.Count == 0) return;
+            // The removed pixelation's bitmap is freed; Dispose frees only the ones still listed.
+            BlurShape b = items[items.Count - 1] as BlurShape;
             items.RemoveAt(items.Count - 1);
+            if (b != null) b.Cache.Dispose();
             bar.Invalidate();
             canvas.Invalidate();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Threading;
@@ -19,6 +20,8 @@ namespace ScreenShot
         private int stage; // 0 choice, 1 installing, 2 done, 3 failed
         private string error;
         private readonly Bitmap logo;
+        // Fonts the items of the current Build paint with; the next Build and the close free them.
+        private readonly List<Font> fonts = new List<Font>();
 
         public SetupForm()
         {
@@ -50,6 +53,8 @@ namespace ScreenShot
             float pad = 36 * ui;
             surface.Items.Clear();
             surface.Separators.Clear();
+            foreach (Font f in fonts) f.Dispose();
+            fonts.Clear();
 
             surface.Items.Add(new ToolBar.Item { Bounds = new RectangleF(0, 0, W, 150 * ui), Paint = (g, it) =>
             {
@@ -89,6 +94,7 @@ namespace ScreenShot
                 int idx = i;
                 // The Chinese native name needs a CJK font.
                 Font bf = Localizer.Codes[i] == "zh" ? new Font("Microsoft YaHei UI", 9.5f) : new Font("Segoe UI", 9.5f);
+                fonts.Add(bf);
                 Size tw = TextRenderer.MeasureText(Localizer.NativeNames[i], bf);
                 // Pill width is the text width plus 26*ui of padding. The next pill starts 8*ui
                 // further on.
@@ -110,6 +116,7 @@ namespace ScreenShot
             AddCheck(pad, cy + 34 * ui, () => Localizer.Localize("in.desktop"), () => desktop, v => desktop = v);
 
             Font bfontChoice = Theme.UiBold(11f);
+            fonts.Add(bfontChoice);
             // At least 170*ui wide, growing with the localized text plus 50*ui.
             float bw = Math.Max(170 * ui, TextRenderer.MeasureText(Localizer.Localize("in.install"), bfontChoice).Width + 50 * ui), bh = 44 * ui;
             surface.Items.Add(new ToolBar.Item { Bounds = new RectangleF(W - pad - bw, H - pad - bh + 6 * ui, bw, bh), Paint = (g, it) =>
@@ -126,6 +133,7 @@ namespace ScreenShot
         private void AddCheck(float x, float y, Func<string> text, Func<bool> get, Action<bool> set)
         {
             Font f = Theme.Ui(10f);
+            fonts.Add(f);
             surface.Items.Add(new ToolBar.Item { Bounds = new RectangleF(x - 4 * ui, y - 4 * ui, 360 * ui, 30 * ui), Paint = (g, it) =>
             {
                 RectangleF box = new RectangleF(x, y + 1 * ui, 20 * ui, 20 * ui);
@@ -157,6 +165,7 @@ namespace ScreenShot
             } });
             if (stage < 2) return;
             Font bfontLaunch = Theme.UiBold(11f);
+            fonts.Add(bfontLaunch);
             float bh = 44 * ui, right = W - pad;
             // Buttons are laid out from the right edge leftwards, and right ends as Close's right
             // edge.
@@ -221,6 +230,7 @@ namespace ScreenShot
             // close.
             Localizer.Changed -= Build;
             base.OnFormClosed(e);
+            foreach (Font f in fonts) f.Dispose();
         }
     }
 }

@@ -195,8 +195,10 @@ internal static class ScrollCapture {
         if (slice < 0) {
           cur.Dispose();
           if (notches <= 1) break; // cannot get any finer
+          // The page is wheeled back to prev's view, so the halved step is matched against it.
+          Wheel(notches, !up);
           notches = Math.Max(1, notches / 2);
-          break;
+          continue;
         }
         // This trims the last slice so the total never passes MaxHeight. For example, total =
         // 19800 and slice = 300 gives 200, the 200 new rows next to those already stitched.
