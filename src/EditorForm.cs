@@ -477,7 +477,7 @@ namespace ScreenShot
             // 保存（强调按钮）
             ToolBar.Item saveBtn = AddItem(ref x, big, h, delegate(Graphics g, ToolBar.Item it)
             {
-                Theme.Fill(g, it.Bounds, it.Bounds.Height / 2, it.Down ? Color.FromArgb(0, MarkerAlpha, 220) : (it.Hover ? Theme.AccentHover : Theme.Accent));
+                Theme.Fill(g, it.Bounds, it.Bounds.Height / 2, it.Down ? Color.FromArgb(0, 110, 220) : (it.Hover ? Theme.AccentHover : Theme.Accent));
                 Theme.Glyph(g, "\uE73E", bigIconFont, Color.White, it.Bounds);
             }, delegate { Finish(DialogResult.OK); }, Localizer.Localize("tip.save"));
             // The save and cancel buttons are reshaped into squares as tall as they are wide,
@@ -556,7 +556,7 @@ namespace ScreenShot
                     Theme.Fill(g, new RectangleF(cx - 4.5f * u, cy - 3 * u, 9 * u, 6 * u), 1.8f * u, c);
                     break;
                 case Tool.Blur:
-                    float cell = 4.2f * u; int[] alpha = { 255, 120, 200, 90, 230, 150, 180, 255, MarkerAlpha };
+                    float cell = 4.2f * u; int[] alpha = { 255, 120, 200, 90, 230, 150, 180, 255, 110 };
                     for (int i = 0; i < 9; i++)
                         using (SolidBrush b = new SolidBrush(Color.FromArgb(alpha[i] * c.A / 255, c)))
                             g.FillRectangle(b, cx - 1.5f * cell + (i % 3) * cell, cy - 1.5f * cell + (i / 3) * cell, cell - 0.6f * u, cell - 0.6f * u);
@@ -634,7 +634,7 @@ namespace ScreenShot
                             float sx = it.Bounds.X + (it.Bounds.Width - box) / 2, sy = it.Bounds.Y + (it.Bounds.Height - box) / 2;
                             for (int yy = 0; yy < cells; yy++)
                                 for (int xx = 0; xx < cells; xx++)
-                                    using (SolidBrush br = new SolidBrush(Color.FromArgb((xx + yy) % 2 == 0 ? 255 : MarkerAlpha, fg)))
+                                    using (SolidBrush br = new SolidBrush(Color.FromArgb((xx + yy) % 2 == 0 ? 255 : 110, fg)))
                                         g.FillRectangle(br, sx + xx * cell, sy + yy * cell, cell, cell);
                         }, delegate { blurStrength = idx; Settings.Set("BlurStrength", idx); RefreshAll(); }, Localizer.Localize("tip.blurlevel") + Blur3[i]);
                     }
@@ -697,7 +697,7 @@ namespace ScreenShot
             float w = Math.Max(40 * ui, TextRenderer.MeasureText(text, f).Width + 18 * ui);
             ToolBar.Item it = AddItem(ref x, w, h, delegate(Graphics g, ToolBar.Item item)
             {
-                Color bg = translating ? Theme.Hover : (primary ? (item.Down ? Color.FromArgb(0, MarkerAlpha, 220) : (item.Hover ? Theme.AccentHover : Theme.Accent)) : (item.Down ? Theme.Selected : (item.Hover ? Color.FromArgb(62, 62, 66) : Theme.Hover)));
+                Color bg = translating ? Theme.Hover : (primary ? (item.Down ? Color.FromArgb(0, 110, 220) : (item.Hover ? Theme.AccentHover : Theme.Accent)) : (item.Down ? Theme.Selected : (item.Hover ? Color.FromArgb(62, 62, 66) : Theme.Hover)));
                 Theme.Fill(g, item.Bounds, item.Bounds.Height / 2, bg);
                 Theme.Glyph(g, text, f, translating ? Theme.TextDim : (primary ? Color.White : Theme.Text), item.Bounds);
             }, click, tip);
@@ -1329,7 +1329,7 @@ namespace ScreenShot
         void DrawEditFrame(Graphics g, RectangleF r, float px)
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (Pen dark = new Pen(Color.FromArgb(MarkerAlpha, 0, 0, 0), 3f * px))
+            using (Pen dark = new Pen(Color.FromArgb(110, 0, 0, 0), 3f * px))
             using (Pen light = new Pen(Color.FromArgb(230, 255, 255, 255), 1.2f * px) { DashPattern = new float[] { 4, 3 } })
             {
                 using (GraphicsPath p = Theme.Round(r, 4 * px)) g.DrawPath(dark, p);
@@ -1352,7 +1352,7 @@ namespace ScreenShot
 
                 int s = input.SelectionStart, e = s + input.SelectionLength;
                 if (e > s)
-                    using (SolidBrush hl = new SolidBrush(Color.FromArgb(MarkerAlpha, Theme.Accent)))
+                    using (SolidBrush hl = new SolidBrush(Color.FromArgb(110, Theme.Accent)))
                         for (int i = 0; i < lines.Count; i++)
                         {
                             // Clips the selection to the characters of this line; lines that lie
