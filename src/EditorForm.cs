@@ -335,7 +335,7 @@ namespace ScreenShot
             Rectangle wa = Screen.FromPoint(Cursor.Position).WorkingArea;
             Size noncl = SystemInformation.FrameBorderSize;
             int border = noncl.Width * 2 + 4;
-            int vpad = SystemInformation.CaptionHeight + (SystemInformation.FrameBorderSize.Height) * 2 + barH + 4;
+            int vpad = SystemInformation.CaptionHeight + noncl.Height * 2 + barH + 4;
             float maxW = wa.Width * 0.92f - border - margin * 2, maxH = wa.Height * 0.92f - vpad - margin * 2;
             // Never scales above 1, so small captures open at actual size; the 0.92 leaves 8% of
             // the working area free around the window.

@@ -166,7 +166,7 @@ internal static class ScrollCapture {
       // 1 gives 5 notches. The result is at least 1.
       int notches = Math.Max(1, (int) (r.Height * 0.5 / (100 * Theme.UI))); // about half a screen per step
       int stalls = 0;
-      pill.SetText(Localizer.LocalizeFormat("scroll.status", new object[] { total }));
+      pill.SetText(Localizer.LocalizeFormat("scroll.status", total));
       while (total < MaxHeight && !StopRequested) {
         // The cursor is re-centred each step in case it moved between steps.
         SetCursorPos(r.Left + r.Width / 2, r.Top + r.Height / 2); // content under the cursor
@@ -215,7 +215,7 @@ internal static class ScrollCapture {
         total += slice;
         prev.Dispose(); prev = cur;
         prevHashes = curHashes; prevU = curU;
-        pill.SetText(Localizer.LocalizeFormat("scroll.status", new object[] { total }));
+        pill.SetText(Localizer.LocalizeFormat("scroll.status", total));
       }
       // Ownership of the final view moves to last. prev is cleared so the finally block disposes
       // it only once.
